@@ -129,16 +129,13 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         void OnFileChanged(object sender, FileSystemEventArgs e)
         {
 
-            // The first event only records its time; later events clear the tables only if more
-            // than 50 ms passed since the previous one, so bursts of change events from one write
-            // are collapsed.
-            if (lastTimeWatcherFired != default)
+            // The first event clears the tables; later events clear them only if more than 50 ms
+            // passed since the previous one, so bursts of change events from one write are
+            // collapsed.
+            if (lastTimeWatcherFired == default || Clock.Now.Subtract(lastTimeWatcherFired).TotalMilliseconds > 50)
             {
-                if (Clock.Now.Subtract(lastTimeWatcherFired).TotalMilliseconds > 50)
-                {
-                    qmicToPtv = null;
-                    ptvToQmic = null;
-                }
+                qmicToPtv = null;
+                ptvToQmic = null;
             }
 
             lastTimeWatcherFired = Clock.Now;

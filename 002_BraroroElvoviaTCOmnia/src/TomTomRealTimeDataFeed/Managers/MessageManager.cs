@@ -57,7 +57,7 @@ namespace Braroro.Elvovia.TC.Omnia.TomTomRealTimeDataFeed.Managers
                 foreach (var measure in tomTomMeasurement)
                 {
                     //Create Message to send
-                    List<Asset?> trafficSections = this.arcMapper.GetInternalArc(measure.Strt, measure.Fsnd);
+                    IReadOnlyList<Asset?> trafficSections = this.arcMapper.GetInternalArc(measure.Strt, measure.Fsnd);
                     // One reading can map to several assets and is added once per asset, so the
                     // mapped and not-mapped lists can hold duplicates, and both at once.
                     foreach (var trafficSection in trafficSections)

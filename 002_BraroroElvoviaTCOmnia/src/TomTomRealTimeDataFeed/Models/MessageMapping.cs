@@ -9,10 +9,10 @@ namespace Braroro.Elvovia.TC.Omnia.TomTomRealTimeDataFeed.Models
     /// </summary>
     public class MessageMapping
     {
-        public MeasurementCollection MeasurementCollection { get; set; }
+        public MeasurementCollection MeasurementCollection { get; set; } = new();
         
-        public List<TomTomMeasure> MeasurementsNotMapped { get; set; }
+        public List<TomTomMeasure> MeasurementsNotMapped { get; set; } = new();
 
-        public List<TomTomMeasure> MeasurementsMapped { get; set; }
+        public List<TomTomMeasure> MeasurementsMapped { get; set; } = new();
     }
 }
