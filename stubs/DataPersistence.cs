@@ -66,6 +66,8 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
 
         internal SQLiteRepository(Func<string> file) => this.file = file;
 
+        private List<PropertyInfo> Columns => keys.Concat(properties).ToList();
+
         public SQLiteRepository<T> AddKeys(params Expression<Func<T, object>>[] members)
         {
             keys.AddRange(members.Select(Property));
@@ -80,7 +82,7 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
 
         public T[] GetAll(Expression<Func<T, bool>> predicate)
         {
-            var columns = keys.Concat(properties).ToList();
+            var columns = Columns;
             var rows = new List<T>();
             using var connection = Open();
             using var command = connection.CreateCommand();
@@ -100,7 +102,7 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
         }
 
         public Task AddRangeAsync(T[] entities) => Execute(entities,
-            $"INSERT INTO {typeof(T).Name} ({string.Join(", ", keys.Concat(properties).Select(c => c.Name))}) VALUES ({string.Join(", ", keys.Concat(properties).Select(c => "$" + c.Name))})");
+            $"INSERT INTO {typeof(T).Name} ({string.Join(", ", Columns.Select(c => c.Name))}) VALUES ({string.Join(", ", Columns.Select(c => "$" + c.Name))})");
 
         public Task UpdateAsync(T entity) => Execute(new[] { entity },
             $"UPDATE {typeof(T).Name} SET {string.Join(", ", properties.Select(c => $"{c.Name} = ${c.Name}"))} WHERE {KeyFilter()}");
@@ -117,7 +119,7 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
             {
                 using var command = connection.CreateCommand();
                 command.CommandText = sql;
-                foreach (PropertyInfo column in keys.Concat(properties))
+                foreach (PropertyInfo column in Columns)
                 {
                     command.Parameters.AddWithValue("$" + column.Name, column.GetValue(entity));
                 }
@@ -133,7 +135,7 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
             if (!created)
             {
                 using var command = connection.CreateCommand();
-                command.CommandText = $"CREATE TABLE IF NOT EXISTS {typeof(T).Name} ({string.Join(", ", keys.Concat(properties).Select(c => c.Name))}, PRIMARY KEY ({string.Join(", ", keys.Select(c => c.Name))}))";
+                command.CommandText = $"CREATE TABLE IF NOT EXISTS {typeof(T).Name} ({string.Join(", ", Columns.Select(c => c.Name))}, PRIMARY KEY ({string.Join(", ", keys.Select(c => c.Name))}))";
                 command.ExecuteNonQuery();
                 created = true;
             }
