@@ -10,7 +10,15 @@ if ! ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1; then
 fi
 version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
 pg_lsclusters -h | grep -q "^$version main" || pg_createcluster "$version" main
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+# A server killed without a shutdown leaves its lock files behind, and its pid may linger as a zombie,
+# so ask the server itself, and drop the lock files when no live postgres process is left.
+if ! pg_isready -q; then
+  ps -u postgres -o stat= | grep -qv '^Z' ||
+    rm -f "/var/lib/postgresql/$version/main/postmaster.pid" /var/run/postgresql/.s.PGSQL.*
+  pg_ctlcluster "$version" main start || true
+fi
+for _ in $(seq 30); do pg_isready -q && break; sleep 1; done
+pg_isready || { tail -n 20 "/var/log/postgresql/postgresql-$version-main.log"; exit 1; }
 
 as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -tAq "$@"; }
 [ "$(as_postgres -c "SELECT 1 FROM pg_roles WHERE rolname = 'tomtom'")" = 1 ] ||
