@@ -83,6 +83,7 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
         public T[] GetAll(Expression<Func<T, bool>> predicate)
         {
             var columns = Columns;
+            var readers = columns.Select(c => typeof(SqliteDataReader).GetMethod(nameof(SqliteDataReader.GetFieldValue)).MakeGenericMethod(c.PropertyType)).ToList();
             var rows = new List<T>();
             using var connection = Open();
             using var command = connection.CreateCommand();
@@ -93,8 +94,7 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
                 var entity = new T();
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    object value = typeof(SqliteDataReader).GetMethod(nameof(reader.GetFieldValue)).MakeGenericMethod(columns[i].PropertyType).Invoke(reader, new object[] { i });
-                    columns[i].SetValue(entity, value);
+                    columns[i].SetValue(entity, readers[i].Invoke(reader, new object[] { i }));
                 }
                 rows.Add(entity);
             }
@@ -113,13 +113,14 @@ namespace Braroro.Elvovia.Libs.DataPersistence.SQLite
 
         private async Task Execute(IEnumerable<T> entities, string sql)
         {
+            var columns = Columns;
             using var connection = Open();
             using var transaction = connection.BeginTransaction();
             foreach (T entity in entities)
             {
                 using var command = connection.CreateCommand();
                 command.CommandText = sql;
-                foreach (PropertyInfo column in Columns)
+                foreach (PropertyInfo column in columns)
                 {
                     command.Parameters.AddWithValue("$" + column.Name, column.GetValue(entity));
                 }
