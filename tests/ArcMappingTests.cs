@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Braroro.Elvovia.Libs.DependencyInjection;
+using Braroro.Elvovia.TC.Libs.StatusMap;
 using Braroro.Elvovia.TC.Omnia.PtvArcMapping;
 using Xunit;
 
@@ -54,9 +55,8 @@ namespace Tests
         [Fact]
         public void RandomMapperKeepsTheArcOfAKnownKey()
         {
-            IArcMapper mapper = Mapper("RANDOM");
-            // The arcs are read in the background after the mapper is made.
-            Assert.True(SpinWait.SpinUntil(() => { try { return Uids(mapper, 100, 10) != null; } catch (ArgumentNullException) { return false; } }, 5000));
+            Settings.Use();
+            IArcMapper mapper = new RandomArcMapper(new ArcMappingFactory().Resolve<IStatusMap>());
 
             string first = Uids(mapper, 100, 10).Single();
             string second = Uids(mapper, 200, 20).Single();
@@ -89,6 +89,12 @@ namespace Tests
 
             Assert.True(SpinWait.SpinUntil(() => Uids(mapper, 100, 10)[0] == "arc-c", 5000));
             Assert.Equal(new string[] { null }, Uids(mapper, 200, 20));
+
+            Thread.Sleep(100);
+            File.Delete(lookup);
+            File.WriteAllText(lookup, "[{ \"Id\": 2501, \"IDNO\": 100, \"FromNode\": 10, \"Refe\": 1 }]");
+
+            Assert.True(SpinWait.SpinUntil(() => Uids(mapper, 100, 10)[0] == "arc-b", 5000));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Omnia.PtvArcMapping;
 using Braroro.Elvovia.TC.Omnia.TomTomRealTimeDataFeed;
@@ -85,6 +86,18 @@ namespace Tests
             Assert.Equal(new[] { 100, 200 }, mappings.SelectMany(m => m.MeasurementsMapped).Select(r => r.Strt));
             Assert.Equal(300, Assert.Single(mappings.SelectMany(m => m.MeasurementsNotMapped)).Strt);
             Assert.Equal(60, mappings[1].MeasurementCollection.Items[0].Samples[0].Period);
+        }
+
+        [Fact]
+        public void ABatchThatFailsToMapIsLeftOut()
+        {
+            Settings.Use(("FileArcMapper__PtvNetworkCarriagewayLookUpTablePath", "missing.json"));
+            IMessageManager manager = new DependencyFactory().Resolve<IMessageManager>();
+
+            Task<List<MessageMapping>> mappings = Task.Run(() => manager.GetMessageMappings(new List<TomTomMeasure> { Reading(100, 10) }));
+
+            Assert.True(mappings.Wait(5000));
+            Assert.Empty(mappings.Result);
         }
 
         [Fact]

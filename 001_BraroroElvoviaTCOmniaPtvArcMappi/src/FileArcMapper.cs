@@ -34,8 +34,8 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         /// Built from QmicToPtv; ToDictionary throws if two rows share the same PTV street and
         /// first node.
         /// </summary>
-        private Dictionary<(long ptvStreetId, long ptvStreetFirstNode), long> PtvToQmic => ptvToQmic ?? (ptvToQmic = QmicToPtv.ToDictionary(a => (a.Value.PtvId, a.Value.FromNode), a => a.Key));
-        private Dictionary<long, ArcPtv> QmicToPtv => qmicToPtv ?? (qmicToPtv = LoadArcs());
+        private Dictionary<(long ptvStreetId, long ptvStreetFirstNode), long> PtvToQmic { get { lock (lockObj) return ptvToQmic ?? (ptvToQmic = QmicToPtv.ToDictionary(a => (a.Value.PtvId, a.Value.FromNode), a => a.Key)); } }
+        private Dictionary<long, ArcPtv> QmicToPtv { get { lock (lockObj) return qmicToPtv ?? (qmicToPtv = LoadArcs()); } }
 
         public FileArcMapper(
             IStatusMap statusMap,
@@ -94,7 +94,7 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         {
             lock (lockObj)
             {
-                // Another thread may have loaded the table while this one waited on the lock.
+                // A table that is already loaded is returned as it is.
                 if (qmicToPtv != null)
                 {
                     return qmicToPtv;
@@ -134,8 +134,11 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
             // collapsed.
             if (lastTimeWatcherFired == default || Clock.Now.Subtract(lastTimeWatcherFired).TotalMilliseconds > 50)
             {
-                qmicToPtv = null;
-                ptvToQmic = null;
+                lock (lockObj)
+                {
+                    qmicToPtv = null;
+                    ptvToQmic = null;
+                }
             }
 
             lastTimeWatcherFired = Clock.Now;
@@ -144,8 +147,8 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         void OnFileDelete(object sender, FileSystemEventArgs e)
         {
             Logger.Warn("File deleted " + config.PtvNetworkCarriagewayLookUpTablePath);
-            // Deleting the file raises an exception from the watcher event handler.
-            throw new ArgumentException("fileHelper deleted");
+            // The loaded tables stay in use; a file written anew raises a change event that
+            // reloads them.
         }
 
     }

@@ -15,6 +15,7 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
     {
         private readonly IStatusMap statusMap;
         private List<Asset> allArcs;
+        private readonly Task loadArcs;
 
         private readonly Dictionary<string, Asset> pairs = new Dictionary<string, Asset>();
         private object lk = new object();
@@ -26,9 +27,8 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         {
             this.statusMap = statusMap;
 
-            // The list is filled in the background, so calls before it completes find allArcs
-            // still null.
-            Task.Run(() => allArcs = statusMap.Asset.GetAll(AssetType.RoadTrafficArc).OrderBy(a => Guid.NewGuid()).ToList());
+            // The list is filled in the background; GetInternalArc waits for it.
+            loadArcs = Task.Run(() => allArcs = statusMap.Asset.GetAll(AssetType.RoadTrafficArc).OrderBy(a => Guid.NewGuid()).ToList());
         }
 
         /// <summary>
@@ -38,24 +38,27 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         /// <returns></returns>
         public ArcPtv GetExternalArc(string externalArcId)
         {
-            foreach (var item in pairs)
+            lock (lk)
             {
-                // Compares the upper-cased asset id with the argument as given, so the argument
-                // must already be upper case to match.
-                if (item.Value.ExternalId.ToUpper().Equals(externalArcId))
+                foreach (var item in pairs)
                 {
-                    string[] ids = item.Key.Split("_");
-                    // Keys have the form "street_firstNode", e.g. "42_7" gives street 42 and node
-                    // 7.
-                    long ptvId = long.Parse(ids[0]);
-                    long ptvFromId = long.Parse(ids[1]);
-
-                    return new ArcPtv
+                    // Compares the upper-cased asset id with the argument as given, so the argument
+                    // must already be upper case to match.
+                    if (item.Value.ExternalId.ToUpper().Equals(externalArcId))
                     {
-                        ExternalId = long.Parse(externalArcId),
-                        FromNode = ptvFromId,
-                        PtvId = ptvId
-                    };
+                        string[] ids = item.Key.Split("_");
+                        // Keys have the form "street_firstNode", e.g. "42_7" gives street 42 and node
+                        // 7.
+                        long ptvId = long.Parse(ids[0]);
+                        long ptvFromId = long.Parse(ids[1]);
+
+                        return new ArcPtv
+                        {
+                            ExternalId = long.Parse(externalArcId),
+                            FromNode = ptvFromId,
+                            PtvId = ptvId
+                        };
+                    }
                 }
             }
 
@@ -70,15 +73,16 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         /// <returns></returns>
         public IReadOnlyList<Asset> GetInternalArc(long ptvStreetId, long ptvStreetFirstNodeId)
         {
+            loadArcs.Wait();
             lock (lk)
             {
-                if (!allArcs.Any())
+                string key = $"{ptvStreetId}_{ptvStreetFirstNodeId}";
+
+                if (!pairs.ContainsKey(key) && !allArcs.Any())
                 {
-                    // Returns null, not an empty list, once all arcs are handed out.
+                    // Returns null, not an empty list, for a new key once all arcs are handed out.
                     return null;
                 }
-
-                string key = $"{ptvStreetId}_{ptvStreetFirstNodeId}";
 
                 // A known key always returns the same arc; a new key takes the next arc from the
                 // shuffled list.

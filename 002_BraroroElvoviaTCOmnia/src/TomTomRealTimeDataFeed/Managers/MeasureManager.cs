@@ -63,10 +63,10 @@ namespace Braroro.Elvovia.TC.Omnia.TomTomRealTimeDataFeed.Managers
                 int retryNum = 0, retryMaxNum = 50;
                 while (retryNum < retryMaxNum)
                 {
-                    ++retryNum;
                     var currentCount = this.GetCount();
                     if (currentCount != null && currentCount == prevCount)
                         break;
+                    ++retryNum;
 
                     if (prevCount != null)
                         Logger.Debug($"Loading in progress: currentCount {currentCount} prevCount {prevCount}");

@@ -100,10 +100,10 @@ namespace Braroro.Elvovia.TC.Omnia.TomTomRealTimeDataFeed.Managers
                 if (messageMapping is not null)
                 {
                     result.Add(messageMapping);
-                    // Items are removed only when mapping succeeded; a batch that keeps failing is
-                    // retried forever.
-                    measurementsToSend.ForEach(x => standByMeasurements.Remove(x));
                 }
+                // Items are removed whether or not mapping succeeded; a batch that failed is
+                // logged by GetMessageMapping and left out.
+                measurementsToSend.ForEach(x => standByMeasurements.Remove(x));
             }
             return result;
         }
