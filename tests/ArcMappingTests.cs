@@ -55,7 +55,6 @@ namespace Tests
         [Fact]
         public void RandomMapperKeepsTheArcOfAKnownKey()
         {
-            Settings.Use();
             IArcMapper mapper = new RandomArcMapper(new ArcMappingFactory().Resolve<IStatusMap>());
 
             string first = Uids(mapper, 100, 10).Single();
