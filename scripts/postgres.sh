@@ -28,7 +28,7 @@ as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -tAq "$@"; }
 
 export PGPASSWORD=tomtom
 tomtom_psql() { psql -h localhost -U tomtom -d tomtom -v ON_ERROR_STOP=1 -q "$@"; }
-tomtom_psql -f "$top/002_BraroroElvoviaTCOmnia/src/TomTomRealTimeDataFeed/Data/schema.sql"
+tomtom_psql -f "$top/src/TomTomRealTimeDataFeed/Data/schema.sql"
 # The arc matches that DatabaseArcMapper:View names: PTV street and first node to TomTom arc and first node.
 tomtom_psql <<'SQL'
 CREATE TABLE IF NOT EXISTS public.ptv_tomtom_match (
