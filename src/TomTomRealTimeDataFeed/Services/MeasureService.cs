@@ -52,31 +52,30 @@ namespace Braroro.Elvovia.TC.Omnia.TomTomRealTimeDataFeed.Services
             Stopwatch sw = Stopwatch.StartNew();
             // Starts as an already-finished empty result, so the wait below and the later save
             // still work when recovery is off.
-            Task<List<MessageMapping>> rtManageMeasurementsTask = Task.FromResult(new List<MessageMapping>());
+            Task<List<MessageMapping>> recoveryManageMeasurementsTask = Task.FromResult(new List<MessageMapping>());
             if (this.config.UseRecovery)
             {
-                // The task named rt runs ManageMeasurements(true), the recovery branch, and its
-                // results are saved with true.
-                rtManageMeasurementsTask = Task.Run(() =>
+                // Recovery resends the stored unsent measurements; its results are saved with true.
+                recoveryManageMeasurementsTask = Task.Run(() =>
                 {
                     return this.ManageMeasurements(true);
                 });
             }
 
-            Task<List<MessageMapping>> recoveryManageMeasurementsTask = Task.Run(() =>
+            Task<List<MessageMapping>> realtimeManageMeasurementsTask = Task.Run(() =>
             {
                 return this.ManageMeasurements(false);
             });
 
             // Both fetch-and-send passes must finish before their results are saved and old
             // records are purged.
-            Task.WaitAll(rtManageMeasurementsTask, recoveryManageMeasurementsTask);
+            Task.WaitAll(recoveryManageMeasurementsTask, realtimeManageMeasurementsTask);
 
             // Without recovery nothing is stored locally, so neither the save nor the purge runs.
             if (this.config.UseRecovery)
             {
-                this.measureManager.SaveMeasurement(this.GetMeasurementsToSave(rtManageMeasurementsTask.Result), true).Wait();
-                this.measureManager.SaveMeasurement(this.GetMeasurementsToSave(recoveryManageMeasurementsTask.Result), false).Wait();
+                this.measureManager.SaveMeasurement(this.GetMeasurementsToSave(recoveryManageMeasurementsTask.Result), true).Wait();
+                this.measureManager.SaveMeasurement(this.GetMeasurementsToSave(realtimeManageMeasurementsTask.Result), false).Wait();
             }
 
             if (this.config.UseRecovery)
