@@ -110,7 +110,7 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
 
                 // Rows with an id of zero or less are skipped; duplicate ids make the ToDictionary
                 // below throw.
-                var arcs = jsonSerializer.DeserializeFile<IEnumerable<ArcPtv>>(config.PtvNetworkCarriagewayLookUpTablePath).Where(x => x.ExternalId > 0).ToList(); ;
+                var arcs = jsonSerializer.DeserializeFile<IEnumerable<ArcPtv>>(config.PtvNetworkCarriagewayLookUpTablePath).Where(x => x.ExternalId > 0).ToList();
 
                 Logger.Info($"Configuration Loaded. Get {arcs.Count} arcs");
 
