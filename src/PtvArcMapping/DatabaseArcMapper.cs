@@ -58,14 +58,14 @@ namespace Braroro.Elvovia.TC.Omnia.PtvArcMapping
         /// <returns></returns>
         public ArcPtv GetExternalArc(string externalArcId)
         {
-            Libs.DataModels.Asset qmicArc = GetArcs().GetValueOrDefault(externalArcId);
+            Asset qmicArc = GetArcs().GetValueOrDefault(externalArcId);
 
             if (qmicArc == null)
             {
                 return null;
             }
 
-            string nodeVendorFrom = qmicArc?.GetParameterValue<string>("NodeVendorFrom");
+            string nodeVendorFrom = qmicArc.GetParameterValue<string>("NodeVendorFrom");
             if (string.IsNullOrWhiteSpace(nodeVendorFrom))
             {
                 return null;
